@@ -1,0 +1,3 @@
+namespace ReceiptAssistant.Infrastructure.License;
+
+public sealed record LicenseCheckResult(bool Allowed, string Message, bool IsActivated);

@@ -1,0 +1,20 @@
+using ReceiptAssistant.Core.Models;
+
+namespace ReceiptAssistant.Core.Services;
+
+/// V1: 一次批量处理的结果。
+public sealed record BatchProcessResult(
+    string FolderPath,
+    IReadOnlyList<string> ScannedFiles,
+    IReadOnlyList<BatchFileResult> Files,
+    bool Cancelled,
+    int ProcessedCount);
+
+/// V1: 单个批量文件的处理结果。
+public sealed record BatchFileResult(
+    string SourcePdfPath,
+    bool Success,
+    SplitResult? Split,
+    string? OutputDir,
+    string? Error,
+    string? BankMismatchWarning);
