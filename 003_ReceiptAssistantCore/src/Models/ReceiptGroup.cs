@@ -7,4 +7,4 @@ public sealed record ReceiptGroup(
     string Counterparty,
     IReadOnlyList<Receipt> Receipts,
     decimal TotalAmount,
-    string PdfPath);
+    string? PdfPath = null);

@@ -87,14 +87,14 @@ public sealed class PdfSplitter : IPdfSplitter
                 // processed segment becomes a receipt with its own PDF bytes.
                 var pdfBytes = PdfPageCropper.CropPage(srcPdfPath, pageIndex, pageHeight, segment.Top, segment.Bottom);
                 receipts.Add(new Receipt(
-                    PageNo: pageIndex + 1,
-                    SegIndex: segIndex + 1,
+                    SrcPage: pageIndex + 1,
+                    SegmentIndex: segIndex + 1,
                     FukuanHuming: fukuanHuming,
                     ShoukuanHuming: shoukuanHuming,
                     Direction: direction,
                     Counterparty: counterparty,
                     Amount: amount,
-                    PdfBytes: pdfBytes));
+                    CroppedPageBytes: pdfBytes));
 
                 processed++;
                 // processed counts only segments that passed ShouldProcessSegment, the same filter

@@ -297,7 +297,7 @@ public static class ReceiptTextParser
 
         var rows = words
             .GroupBy(w => Math.Round(w.YFromTop / 3.0) * 3.0)
-            .OrderByDescending(g => g.Key);
+            .OrderBy(g => g.Key);
 
         foreach (var row in rows)
         {

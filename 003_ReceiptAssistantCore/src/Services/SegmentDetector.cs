@@ -207,7 +207,7 @@ namespace ReceiptAssistant.Core.Services
             // Solid (non-dashed) stroked rectangles only. Dashed-stroked paths are
             // metadata tables, handled separately.
             return DeduplicateSegments(page.ExperimentalAccess.Paths
-                .Where(p => p.IsStroked && !p.LineDashPattern.HasValue)
+                .Where(p => p.IsStroked && !IsDashed(p))
                 .Select(p => p.GetBoundingRectangle())
                 .Where(r => r.HasValue)
                 .Select(r => (Rect: r.Value, Bounds: ToTopBounds(r.Value, pageHeight)))
@@ -225,7 +225,7 @@ namespace ReceiptAssistant.Core.Services
         private static List<SegmentBounds> FindDashedCardRectangles(Page page, double pageHeight)
         {
             return DeduplicateSegments(page.ExperimentalAccess.Paths
-                .Where(p => p.IsStroked && p.LineDashPattern.HasValue)
+                .Where(p => p.IsStroked && IsDashed(p))
                 .Select(p => p.GetBoundingRectangle())
                 .Where(r => r.HasValue)
                 .Select(r => (Rect: r.Value, Bounds: ToTopBounds(r.Value, pageHeight)))
@@ -248,7 +248,7 @@ namespace ReceiptAssistant.Core.Services
             // bounding box is used as the cut.
             return page.ExperimentalAccess.Paths
                 .Where(p => p.IsStroked
-                         && p.LineDashPattern.HasValue)
+                         && IsDashed(p))
                 .Select(p => p.GetBoundingRectangle())
                 .Where(r => r.HasValue)
                 .Select(r => pageHeight - r.Value.TopRight.Y)   // top-origin cut Y
@@ -278,6 +278,9 @@ namespace ReceiptAssistant.Core.Services
 
             return segments;
         }
+
+        /// <summary>PdfPig gives every stroked path a pattern; a solid line's has an empty dash array.</summary>
+        private static bool IsDashed(PdfPath path) => path.LineDashPattern is { Array.Count: > 0 };
 
         /// <summary>Drops segments shorter than a receipt and orders the rest by top.</summary>
         private static List<SegmentBounds> FilterValidSegments(IEnumerable<SegmentBounds> segments) =>

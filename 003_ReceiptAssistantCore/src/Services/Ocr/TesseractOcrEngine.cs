@@ -57,7 +57,7 @@ public sealed class TesseractOcrEngine : IDisposable
             using var bitmap = PdfSegmentRenderer.RenderSegment(pdfPath, pageIndex, pageWidth, pageHeight, segment);
             using var stream = new MemoryStream();
             // The bitmap is passed to Tesseract as PNG bytes in memory.
-            bitmap.Save(stream, ImageFormat.Png);
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
             using var pix = Pix.LoadFromMemory(stream.ToArray());
             using var page = _engine.Process(pix);
             var text = page.GetText();
