@@ -12,6 +12,12 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = _viewModel;
+        // WebView2 takes only absolute URIs, so the preview is shown once a file path is set.
+        _viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.PreviewPath) && _viewModel.PreviewPath.Length > 0)
+                Preview.Source = new Uri(_viewModel.PreviewPath);
+        };
     }
 
     private void OnGroupSelectionChanged(object sender, SelectionChangedEventArgs e) =>
