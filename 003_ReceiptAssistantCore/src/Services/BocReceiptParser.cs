@@ -36,13 +36,9 @@ public static class BocReceiptParser
     /// <summary>Labels that end a name written side by side with the next cell.</summary>
     private const string NextLabel = @"(?:付款|收款)(?:人|方)|账号|帐号|开户行|开户银行|金额|币种|用途|摘要|附言|日期";
 
-    private static readonly Regex PayerRegex = new(
-        @"付款(?:人|方)(?:(?:名称|户名|全称)\s*[:：]?|\s*[:：])\s*(.+?)\s*(?=" + NextLabel + "|$)",
-        RegexOptions.Compiled);
+    private static readonly Regex PayerRegex = PartyRegex("付款");
 
-    private static readonly Regex PayeeRegex = new(
-        @"收款(?:人|方)(?:(?:名称|户名|全称)\s*[:：]?|\s*[:：])\s*(.+?)\s*(?=" + NextLabel + "|$)",
-        RegexOptions.Compiled);
+    private static readonly Regex PayeeRegex = PartyRegex("收款");
 
     /// <summary>
     /// The amount follows 金额 or 小写 within a few characters, with an optional CNY, RMB, 人民币 or
@@ -86,10 +82,10 @@ public static class BocReceiptParser
         foreach (var line in lines)
         {
             if (fukuan.Length == 0 && PayerRegex.Match(line) is { Success: true } payer)
-                fukuan = CleanValue(payer.Groups[1].Value);
+                fukuan = CmbReceiptParser.CleanValue(payer.Groups[1].Value);
 
             if (shoukuan.Length == 0 && PayeeRegex.Match(line) is { Success: true } payee)
-                shoukuan = CleanValue(payee.Groups[1].Value);
+                shoukuan = CmbReceiptParser.CleanValue(payee.Groups[1].Value);
         }
 
         return (fukuan, shoukuan);
@@ -126,14 +122,16 @@ public static class BocReceiptParser
         {
             var m = FeeNameRegex.Match(line);
             if (m.Success)
-                return CleanValue(m.Groups[1].Value);
+                return CmbReceiptParser.CleanValue(m.Groups[1].Value);
         }
 
         return string.Empty;
     }
 
-    private static string Compact(string text) => Regex.Replace(text, @"\s+", string.Empty);
+    /// <summary>A party's name label (e.g. 付款人名称, 收款方:) and its value up to the next label.</summary>
+    private static Regex PartyRegex(string side) => new(
+        side + @"(?:人|方)(?:(?:名称|户名|全称)\s*[:：]?|\s*[:：])\s*(.+?)\s*(?=" + NextLabel + "|$)",
+        RegexOptions.Compiled);
 
-    private static string CleanValue(string value) =>
-        value.Trim().TrimEnd(':', '：', '|', ')', '(', '，', ',', '；', ';');
+    private static string Compact(string text) => Regex.Replace(text, @"\s+", string.Empty);
 }

@@ -71,6 +71,6 @@ public static class CmbReceiptParser
 
     private static string Normalize(string text) => text.Replace('：', ':');
 
-    private static string CleanValue(string value) =>
+    internal static string CleanValue(string value) =>
         value.Trim().TrimEnd(':', '：', '|', ')', '(', '，', ',', '；', ';');
 }
