@@ -419,7 +419,18 @@ public partial class MainViewModel : ObservableObject
         SelectedAmountText = $"金额: ¥{group.TotalAmount:N2}";
         var tempDir = Path.Combine(Path.GetTempPath(), "ReceiptAssistant");
         Directory.CreateDirectory(tempDir);
-        // A new GUID name per call means an earlier preview file is never overwritten.
+        // A new GUID name per call makes the preview navigate; the previous preview file is removed.
+        if (File.Exists(PreviewPath))
+        {
+            try
+            {
+                File.Delete(PreviewPath);
+            }
+            catch (IOException)
+            {
+                // A file the viewer still holds is left behind.
+            }
+        }
         var tempFile = Path.Combine(tempDir, $"preview_{Guid.NewGuid():N}.pdf");
         File.WriteAllBytes(tempFile, group.FirstReceiptBytes);
         PreviewPath = tempFile;

@@ -187,9 +187,8 @@ public static class AnomalyDetector
             if (monthCount < cfg.ChurnMinHistoryMonths) continue;
 
             var sample = g.First();
-            // History Bank is used as is, while current keys swap a blank bank for "未知"; a
-            // blank-bank history row therefore never matches the current batch.
-            string key = $"{sample.MyCompany}\0{sample.Bank}\0{sample.Counterparty}";
+            // A blank history bank is read as "未知", as current keys do.
+            string key = $"{sample.MyCompany}\0{(string.IsNullOrWhiteSpace(sample.Bank) ? "未知" : sample.Bank)}\0{sample.Counterparty}";
 
             if (currentKeys.Contains(key)) continue;
 

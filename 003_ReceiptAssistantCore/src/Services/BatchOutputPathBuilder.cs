@@ -128,11 +128,10 @@ public static class BatchOutputPathBuilder
         // SrcDate 可能为 yyyy-MM-dd（已规范化）、yyyy/MM/dd 或 yyyyMMdd
         if (DateOnly.TryParse(srcDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return d.ToString("yyyyMM", CultureInfo.InvariantCulture);
-        // Fallback: "2026年1月5日" gives the digits 202615, and the first six are taken as-is without
-        // checking the month.
-        var digits = Regex.Replace(srcDate, @"\D", "");
-        if (digits.Length >= 6) return digits[..6];
-        return null;
+        // Fallback: year and month are read as numbers, so "2026年1月5日 10:20" gives 202601 and
+        // "20260105 10:20" gives 202601.
+        var ym = Regex.Match(srcDate, @"(\d{4})\D{0,3}(\d{1,2})");
+        return ym.Success ? ym.Groups[1].Value + ym.Groups[2].Value.PadLeft(2, '0') : null;
     }
 
     private static string NormalizeBankToken(string bank) =>

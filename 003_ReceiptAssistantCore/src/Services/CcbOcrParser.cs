@@ -25,11 +25,11 @@ internal static class CcbOcrParser
         RegexOptions.Compiled);
 
     /// <summary>
-    /// Tolerates OCR spaces after commas and the decimal point, e.g. "1, 234. 56" yields groups "1,
-    /// 234" and "56".
+    /// Tolerates OCR spaces after commas and the decimal point, and a space in place of a comma,
+    /// e.g. "1, 234. 56" yields groups "1, 234" and "56", and "1 234.56" yields "1 234" and "56".
     /// </summary>
     private static readonly Regex SpacedAmountRegex = new(
-        @"(\d{1,3}(?:,\s*\d{3})*|\d+)\.\s*(\d{2})",
+        @"(\d{1,3}(?:[,\s]\s*\d{3})*|\d+)\.\s*(\d{2})",
         RegexOptions.Compiled);
 
     private static readonly Regex PersonalNameRegex = new(

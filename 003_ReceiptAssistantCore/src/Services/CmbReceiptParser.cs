@@ -59,7 +59,9 @@ public static class CmbReceiptParser
             return shoukuan;
         }
 
-        return ParseZhaiYao(lines);
+        // Without a summary the payee placeholder is kept.
+        var zhaiyao = ParseZhaiYao(lines);
+        return string.IsNullOrEmpty(zhaiyao) ? shoukuan : zhaiyao;
     }
 
     /// <summary>

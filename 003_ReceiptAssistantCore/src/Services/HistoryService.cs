@@ -8,6 +8,7 @@ namespace ReceiptAssistant.Core.Services;
 public sealed class HistoryService
 {
     private readonly string _path;
+    private bool _loadFailed;
 
     public HistoryService(string historyFilePath)
     {
@@ -37,6 +38,7 @@ public sealed class HistoryService
         }
         catch
         {
+            _loadFailed = true;
             return Array.Empty<HistoryEntry>();
         }
     }
@@ -51,7 +53,10 @@ public sealed class HistoryService
 
         // Merging reads the whole file and rewrites it, so two merges running at once can lose one
         // batch's rows.
+        _loadFailed = false;
         var existing = Load().ToList();
+        // An unreadable file is left as it is rather than overwritten with this batch alone.
+        if (_loadFailed) throw new InvalidDataException($"历史记录文件无法读取：{_path}");
         var newRows = items
             .GroupBy(i => (
                 YearMonth: YearMonthOf(i.Receipt.SrcDate) ?? DateTime.Today.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture),
@@ -120,6 +125,14 @@ public sealed class HistoryService
 
         // Invariant culture parsing; "2024-03-15" yields "2024-03".
         if (DateOnly.TryParse(srcDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d))
+        {
+            return d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        // As the renamer does, eight digits left once the rest is dropped ("20260105",
+        // "2026年01月05号") are read as yyyyMMdd.
+        var digits = System.Text.RegularExpressions.Regex.Replace(srcDate, @"\D", string.Empty);
+        if (digits.Length == 8 && DateOnly.TryParseExact(digits, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d))
         {
             return d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
         }

@@ -108,8 +108,10 @@ namespace ReceiptAssistant.Core.Services
             if (cuts.Count > 0)
             {
                 // Each dashed stroke becomes a cut, including table edges, so closely spaced
-                // strokes produce short segments that the height filter then drops.
-                return FilterValidSegments(BuildSegmentsFromCuts(pageHeight, cuts));
+                // strokes produce short segments that the height filter then drops; when it drops
+                // them all, the whole page is kept as one segment below.
+                var cutSegments = FilterValidSegments(BuildSegmentsFromCuts(pageHeight, cuts));
+                if (cutSegments.Count > 0) return cutSegments;
             }
 
             // 5. Whole page as one segment – never return empty.

@@ -30,15 +30,17 @@ public sealed class ReceiptReadingTests
         Assert.Equal((Me, "企汇宝支付", 12345.60m, "付款", "企汇宝支付"), read);
     }
 
-    [Fact]
-    public void CcbOcr_DualFullNameLineAndAmountSplitOverLines()
+    [Theory]
+    [InlineData("小写金额 “12,345.", "67")]
+    [InlineData("小写金额 12 345.67", "")]
+    public void CcbOcr_DualFullNameLineAndSpacedOrSplitAmount(string amountLine, string nextLine)
     {
         var read = Read(
             "中国建设银行 单位客户专用回单",
             $"全 称 {Me} 全 称 南京庚材料有限公司",
             "开户行 中国建设银行杭州分行 开户行 中国银行南京分行",
-            "小写金额 “12,345.",
-            "67");
+            amountLine,
+            nextLine);
 
         Assert.Equal((Me, "南京庚材料有限公司", 12345.67m, "付款", "南京庚材料有限公司"), read);
     }

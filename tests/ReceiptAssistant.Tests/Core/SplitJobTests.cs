@@ -94,13 +94,18 @@ public sealed class SplitJobTests : IDisposable
     [Fact]
     public void StrokedCardsAndDashedRules_BoundTheSegments()
     {
-        var src = new ReceiptPdf()
+        var pdf = new ReceiptPdf()
             .Card(100, 160, filled: false).Card(300, 160, filled: false)
             .NewPage().DashedLine(300).DashedLine(550)
-            .Save(_root);
+            .NewPage();
+        for (var y = 70; y < 842; y += 70)
+            pdf.DashedLine(y);
+        var src = pdf.Save(_root);
 
         using var doc = PdfDocument.Open(src);
         Assert.Equal([new(100, 260), new(300, 460)], SegmentDetector.DetectSegments(doc.GetPage(1)));
         Assert.Equal([new(0, 300), new(300, 550), new(550, 842)], SegmentDetector.DetectSegments(doc.GetPage(2)));
+        // Rules closer than a receipt's height leave the page whole.
+        Assert.Equal([new(0, 842)], SegmentDetector.DetectSegments(doc.GetPage(3)));
     }
 }

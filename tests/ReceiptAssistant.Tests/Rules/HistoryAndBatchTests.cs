@@ -8,7 +8,7 @@ namespace ReceiptAssistant.Tests.Rules;
 public class HistoryServiceTests
 {
     [Fact]
-    public void Load_MissingOrBrokenFile_IsEmpty()
+    public void MissingOrBrokenFile_LoadsEmpty_AndMergeLeavesABrokenFileAsItIs()
     {
         var dir = NewTempDir();
         try
@@ -18,6 +18,9 @@ public class HistoryServiceTests
             var broken = Path.Combine(dir, "broken.json");
             File.WriteAllText(broken, "{ not json");
             Assert.Empty(new HistoryService(broken).Load());
+            Assert.Throws<InvalidDataException>(() => new HistoryService(broken).MergeFromBatch("我方",
+                new[] { new SourcedReceipt("a.pdf", R("甲", 1m, date: "2026-01-15")) }));
+            Assert.Equal("{ not json", File.ReadAllText(broken));
         }
         finally { Clean(dir); }
     }
@@ -35,18 +38,20 @@ public class HistoryServiceTests
                 new SourcedReceipt("a.pdf", R("甲", 50m, bank: "招商银行", date: "2026-01-20")),
                 new SourcedReceipt("a.pdf", R("甲", 7m, bank: "招商银行", date: "2026-02-01")),
                 new SourcedReceipt("b.pdf", R("甲", 3m, bank: " ", date: "2026-01-02")),
+                new SourcedReceipt("c.pdf", R("甲", 9m, bank: "招商银行", date: "20260305")),
             };
 
             svc.MergeFromBatch("我方", batch);
             var first = svc.Load();
-            Assert.Equal(3, first.Count);
+            Assert.Equal(4, first.Count);
             Assert.Contains(new HistoryEntry("2026-01", "我方", "招商银行", "甲", 2, 150m), first);
             Assert.Contains(new HistoryEntry("2026-02", "我方", "招商银行", "甲", 1, 7m), first);
             Assert.Contains(new HistoryEntry("2026-01", "我方", "未知", "甲", 1, 3m), first);
+            Assert.Contains(new HistoryEntry("2026-03", "我方", "招商银行", "甲", 1, 9m), first);
 
             svc.MergeFromBatch("我方", batch.Take(2).ToList());
             var second = svc.Load();
-            Assert.Equal(3, second.Count);
+            Assert.Equal(4, second.Count);
             Assert.Contains(new HistoryEntry("2026-01", "我方", "招商银行", "甲", 4, 300m), second);
         }
         finally { Clean(dir); }
@@ -110,6 +115,14 @@ public class BatchOutputPathBuilderTests
 
         Assert.Equal(Path.Combine(Root, "分类结果", "中国银行_202511"), folder);
         Assert.Null(note);
+    }
+
+    [Fact]
+    public void Resolve_ChineseDateAndTimeWithSingleDigitMonth_GivesThatMonth()
+    {
+        var (folder, _) = BatchOutputPathBuilder.Resolve(Root, "回单.pdf", new[] { R("甲", 1m, bank: "中国银行", date: "2026年1月5日 10:20") });
+
+        Assert.Equal(Path.Combine(Root, "分类结果", "中国银行_202601"), folder);
     }
 
     [Fact]
