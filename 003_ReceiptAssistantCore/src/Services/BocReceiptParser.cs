@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -95,14 +94,8 @@ public static class BocReceiptParser
     /// Searches the lines joined in reading order, so a label and its amount on the next line still
     /// match; returns 0 when none is found.
     /// </summary>
-    public static decimal ParseAmount(IReadOnlyList<string> lines)
-    {
-        var match = AmountRegex.Match(string.Join(' ', lines));
-        return match.Success &&
-               decimal.TryParse(match.Groups[1].Value.Replace(",", string.Empty), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount)
-            ? amount
-            : 0m;
-    }
+    public static decimal ParseAmount(IReadOnlyList<string> lines) =>
+        ReceiptTextParser.TryParseAmountMatch(AmountRegex.Match(string.Join(' ', lines))) ?? 0m;
 
     /// <summary>A BOC 客户付费回单, or another BOC receipt listing a 收费项目.</summary>
     public static bool IsFeeReceipt(IReadOnlyList<string> lines)

@@ -313,7 +313,7 @@ public static class ReceiptTextParser
     private static string CleanName(string value)
         => value.Trim().TrimEnd(':', '：', '|', ')', '(', '，', ',');
 
-    private static decimal? TryParseAmountMatch(Match match)
+    internal static decimal? TryParseAmountMatch(Match match)
     {
         if (!match.Success)
             return null;
