@@ -4,7 +4,7 @@ using ReceiptAssistant.Core.Models;
 namespace ReceiptAssistant.Core.Services;
 
 /// <summary>
-/// 第四轮：异常检测（设计文档 §9）。纯内存规则，零 API 调用。
+/// 异常检测。纯内存规则，零 API 调用。
 /// 本批次内检查：按 SourceFile 分组（同 PDF 内疑似重复）、第二遍跨 PDF 分组重复检测、
 /// 单笔金额异常小/异常大。
 /// 历史趋势检查：历史窗口内出现过的（MyCompany+Bank+Counterparty）组合若本批未出现，
@@ -25,7 +25,7 @@ public static class AnomalyDetector
 
         var hits = new List<AnomalyHit>();
         // 同 PDF 重复命中过的 DupKey 在跨 PDF 检测里整体跳过，
-        // 避免同一异常被重复输出（设计文档 R2）。
+        // 避免同一异常被重复输出。
         var reportedKeys = new HashSet<string>(StringComparer.Ordinal);
 
         DetectSamePdfDuplicates(request, hits, reportedKeys);
@@ -156,7 +156,7 @@ public static class AnomalyDetector
     }
 
     /// <summary>
-    /// 客户流失趋势检测（设计文档 v9 §9.1、v9 P1.7）：
+    /// 客户流失趋势检测：
     /// 近 N 个月内出现月数达到阈值的（MyCompany+Bank+Counterparty）组合，
     /// 若本批未出现则报告。
     /// </summary>

@@ -1,7 +1,7 @@
 namespace ReceiptAssistant.Core.Services;
 
 /// <summary>
-/// 批量处理文件夹输入扫描器（设计文档 §15.1）。
+/// 批量处理文件夹输入扫描器。
 /// 递归枚举指定根目录下的所有 PDF 路径；自动跳过名为"分类结果"的子目录，
 /// 避免重复读取上次批量处理生成的导出 PDF。
 /// </summary>

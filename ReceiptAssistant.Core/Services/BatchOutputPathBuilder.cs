@@ -5,7 +5,7 @@ using ReceiptAssistant.Core.Models;
 namespace ReceiptAssistant.Core.Services;
 
 /// <summary>
-/// 批量处理输出路径构建器（设计文档 §15.1）。
+/// 批量处理输出路径构建器。
 /// 根据每份 PDF 的文件名和条目信息确定最终输出文件夹路径。
 /// 命名规则：(1) 银行优先取条目 Bank 字段众数，其次文件名开头的银行名（如 RBC_202601.pdf → RBC）；
 /// (2) 月份优先取文件名中的 YYYYMM，其次条目 SrcDate 众数月份；

@@ -2,7 +2,7 @@ using ReceiptAssistant.Core.Models;
 
 namespace ReceiptAssistant.Core.Services;
 
-/// V1: 一次批量处理的结果。
+/// 一次批量处理的结果。
 public sealed record BatchProcessResult(
     string FolderPath,
     IReadOnlyList<string> ScannedFiles,
@@ -10,7 +10,7 @@ public sealed record BatchProcessResult(
     bool Cancelled,
     int ProcessedCount);
 
-/// V1: 单个批量文件的处理结果。
+/// 单个批量文件的处理结果。
 public sealed record BatchFileResult(
     string SourcePdfPath,
     bool Success,

@@ -4,7 +4,7 @@ using ReceiptAssistant.Core.Models;
 
 namespace ReceiptAssistant.Core.Services;
 
-/// V1: 历史记录服务（JSON 文件）。
+/// 历史记录服务（JSON 文件）。
 public sealed class HistoryService
 {
     private readonly string _path;
@@ -43,7 +43,7 @@ public sealed class HistoryService
         }
     }
 
-    /// V1: 批量处理后把新增记录合并进历史文件。先读 → 合并（同 (年月, 我方, 银行, 对手方) 累加） → 写回。
+    /// 批量处理后把新增记录合并进历史文件。先读 → 合并（同 (年月, 我方, 银行, 对手方) 累加） → 写回。
     public void MergeFromBatch(string myCompany, IReadOnlyList<SourcedReceipt> items)
     {
         if (items.Count == 0)

@@ -1,6 +1,6 @@
 namespace ReceiptAssistant.Core.Services;
 
-/// V1: 命名模板选项。
+/// 命名模板选项。
 public sealed record NamingTemplateOptions(
     string Template,
     IReadOnlyDictionary<string, string> Replacements)
