@@ -164,24 +164,21 @@ public static class NamingTemplateService
     // 把各种 SrcDate 格式统一为 yyyy-MM-dd；兜底返回原始字符串
     private static string NormalizeDate(string? srcDate)
     {
-        const char hyphen = '-';
-
         if (string.IsNullOrWhiteSpace(srcDate)) return string.Empty;
 
         // Invariant-culture parsing reads ambiguous numeric forms month-first, so "05/06/2026"
         // becomes 2026-05-06.
         if (DateOnly.TryParse(srcDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            return d.ToString("yyyy" + hyphen + "MM" + hyphen + "dd", CultureInfo.InvariantCulture);
+            return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         if (DateTime.TryParse(srcDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
-            return DateOnly.FromDateTime(dt).ToString(
-                "yyyy" + hyphen + "MM" + hyphen + "dd", CultureInfo.InvariantCulture);
+            return DateOnly.FromDateTime(dt).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         // 去掉非数字后为 8 位 yyyyMMdd（如 20260517）兜底
         string digits = Regex.Replace(srcDate, @"\D", string.Empty);
         if (digits.Length == 8 && DateOnly.TryParseExact(digits, "yyyyMMdd",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var ymd))
-            return ymd.ToString("yyyy" + hyphen + "MM" + hyphen + "dd", CultureInfo.InvariantCulture);
+            return ymd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         return srcDate;
     }
