@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using ReceiptAssistant.Core.Models;
 
 namespace ReceiptAssistant.Core.Services;
@@ -59,9 +61,9 @@ public sealed class HistoryService
         if (_loadFailed) throw new InvalidDataException($"历史记录文件无法读取：{_path}");
         var newRows = items
             .GroupBy(i => (
-                YearMonth: YearMonthOf(i.Receipt.SrcDate) ?? DateTime.Today.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture),
+                YearMonth: YearMonthOf(i.Receipt.SrcDate) ?? DateTime.Today.ToString("yyyy-MM", CultureInfo.InvariantCulture),
                 MyCompany: myCompany,
-                Bank: string.IsNullOrWhiteSpace(i.Receipt.Bank) ? "未知" : i.Receipt.Bank!,
+                Bank: string.IsNullOrWhiteSpace(i.Receipt.Bank) ? "未知" : i.Receipt.Bank,
                 Counterparty: i.Receipt.Counterparty))
             .Select(g => new HistoryEntry(
                 g.Key.YearMonth,
@@ -124,23 +126,23 @@ public sealed class HistoryService
         }
 
         // Invariant culture parsing; "2024-03-15" yields "2024-03".
-        if (DateOnly.TryParse(srcDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d))
+        if (DateOnly.TryParse(srcDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
         {
-            return d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+            return d.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         }
 
         // As the renamer does, eight digits left once the rest is dropped ("20260105",
         // "2026年01月05号") are read as yyyyMMdd.
-        var digits = System.Text.RegularExpressions.Regex.Replace(srcDate, @"\D", string.Empty);
-        if (digits.Length == 8 && DateOnly.TryParseExact(digits, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d))
+        var digits = Regex.Replace(srcDate, @"\D", string.Empty);
+        if (digits.Length == 8 && DateOnly.TryParseExact(digits, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
         {
-            return d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+            return d.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         }
 
         return null;
     }
 
-    private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true
     };

@@ -1,4 +1,5 @@
 using ReceiptAssistant.Core.Models;
+using ReceiptAssistant.Core.Services.Ocr;
 using UglyToad.PdfPig.Content;
 
 namespace ReceiptAssistant.Core.Services;
@@ -46,7 +47,7 @@ public sealed class PdfSplitter : IPdfSplitter
 
         if (allImageOnly)
         {
-            log.Add(ReceiptAssistant.Core.Services.Ocr.OcrOptions.IsAvailable
+            log.Add(OcrOptions.IsAvailable
                 ? "该 PDF 为图片型回单，已启用 OCR 识别"
                 : "该 PDF 为图片型回单（无文字层），且未找到 OCR 语言包，仅按版式拆分");
         }
@@ -57,8 +58,8 @@ public sealed class PdfSplitter : IPdfSplitter
         {
             cancellationToken.ThrowIfCancellationRequested();
             var page = document.GetPage(pageIndex + 1);
-            var pageWidth = (double)page.Width;
-            var pageHeight = (double)page.Height;
+            var pageWidth = page.Width;
+            var pageHeight = page.Height;
             var segments = SegmentDetector.DetectSegments(page);
 
             for (var segIndex = 0; segIndex < segments.Count; segIndex++)

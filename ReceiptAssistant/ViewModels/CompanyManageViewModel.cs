@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ReceiptAssistant.Infrastructure.Config;
@@ -45,7 +46,7 @@ public partial class CompanyManageViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.Message, "无法添加", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "无法添加", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -66,7 +67,7 @@ public partial class CompanyManageViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.Message, "无法保存", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "无法保存", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -78,13 +79,13 @@ public partial class CompanyManageViewModel : ObservableObject
             return;
         }
 
-        var result = System.Windows.MessageBox.Show(
+        var result = MessageBox.Show(
             $"确定删除公司「{SelectedCompany.Name}」？",
             "确认删除",
-            System.Windows.MessageBoxButton.YesNo,
-            System.Windows.MessageBoxImage.Question);
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
 
-        if (result != System.Windows.MessageBoxResult.Yes)
+        if (result != MessageBoxResult.Yes)
         {
             return;
         }
@@ -97,7 +98,7 @@ public partial class CompanyManageViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.Message, "无法删除", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(ex.Message, "无法删除", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -54,7 +54,7 @@ public static class PdfSegmentRenderer
                 // may be padded to Stride, so each row is copied on its own.
                 var srcOffset = (cropTop + row) * fullWidth * 4;
                 var dstOffset = row * stride;
-                System.Array.Copy(fullPixels, srcOffset, dest, dstOffset, fullWidth * 4);
+                Array.Copy(fullPixels, srcOffset, dest, dstOffset, fullWidth * 4);
             }
 
             System.Runtime.InteropServices.Marshal.Copy(dest, 0, data.Scan0, dest.Length);
