@@ -65,7 +65,7 @@ public static class BatchOutputPathBuilder
         // Names are compared with "银行" and "中国" removed, so "中国银行" and "银行" both become empty and
         // count as equal.
         if (!string.IsNullOrEmpty(modeBank) && !string.IsNullOrEmpty(fileBank)
-            && !string.Equals(NormalizeBankToken(modeBank), NormalizeBankToken(fileBank!), StringComparison.OrdinalIgnoreCase))
+            && !string.Equals(NormalizeBankToken(modeBank), NormalizeBankToken(fileBank), StringComparison.OrdinalIgnoreCase))
         {
             bankMismatchNote = $"文件名标注{fileBank}，实际识别为{modeBank}";
         }
@@ -86,14 +86,13 @@ public static class BatchOutputPathBuilder
 
     private static string? MostCommonBank(IReadOnlyList<Receipt> receipts)
     {
-        var banks = receipts
+        return receipts
             .Select(r => r.Bank)
             .Where(b => !string.IsNullOrWhiteSpace(b))
             .GroupBy(b => b, StringComparer.Ordinal)
             .OrderByDescending(g => g.Count())
             .Select(g => g.Key)
-            .ToList();
-        return banks.FirstOrDefault();
+            .FirstOrDefault();
     }
 
     private static string? ModeYearMonth(IReadOnlyList<Receipt> receipts)

@@ -24,8 +24,7 @@ public static class ReceiptClassifier
     {
         if (BankSpecialReceiptParser.IsLikelyInterestReceipt(lines, myCompany, fukuanHuming, shoukuanHuming, amount))
         {
-            var interestPeer = BankSpecialReceiptParser.ResolveInterestCounterparty(lines);
-            return ("收款", interestPeer);
+            return ("收款", BankSpecialReceiptParser.ResolveInterestCounterparty(lines));
         }
 
         // Any of three fee checks is enough, and the counterparty always comes from the fee name,

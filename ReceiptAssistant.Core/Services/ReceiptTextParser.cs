@@ -69,14 +69,12 @@ public static class ReceiptTextParser
 
     public static (string Fukuan, string Shoukuan) ParseHuming(Page page, SegmentBounds segment)
     {
-        var lines = BuildLines(page, segment).ToList();
-        return ParseHumingFromLines(lines);
+        return ParseHumingFromLines(BuildLines(page, segment).ToList());
     }
 
     public static decimal ParseAmount(Page page, SegmentBounds segment)
     {
-        var lines = BuildLines(page, segment).ToList();
-        return ParseAmountFromLines(lines);
+        return ParseAmountFromLines(BuildLines(page, segment).ToList());
     }
 
     public static (string Fukuan, string Shoukuan) ParseHumingFromLines(IReadOnlyList<string> lines)
@@ -286,7 +284,7 @@ public static class ReceiptTextParser
     {
         // PDF y grows upward; subtracting the word's top from the page height gives the distance
         // from the top that segments use.
-        var pageHeight = (double)page.Height;
+        var pageHeight = page.Height;
         var words = page.GetWords()
             .Select(w => new WordInfo(
                 Text: w.Text,
