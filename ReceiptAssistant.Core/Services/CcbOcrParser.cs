@@ -129,7 +129,7 @@ internal static class CcbOcrParser
     private static string? FindSpecialPayee(IReadOnlyList<string> lines) =>
         lines.Select(ExtractSpecialPayee).FirstOrDefault(name => !string.IsNullOrWhiteSpace(name));
 
-    private static (string Fuk, string Shou) ResolveSingleCompany(IReadOnlyList<string> lines, string company)
+    private static (string FukuanHuming, string ShoukuanHuming) ResolveSingleCompany(IReadOnlyList<string> lines, string company)
     {
         var special = FindSpecialPayee(lines);
         if (!string.IsNullOrEmpty(special))
@@ -141,7 +141,7 @@ internal static class CcbOcrParser
         return string.IsNullOrEmpty(personal) ? (company, string.Empty) : (company, personal);
     }
 
-    private static (string Fuk, string Shou) ResolveWithoutCompany(IReadOnlyList<string> lines)
+    private static (string FukuanHuming, string ShoukuanHuming) ResolveWithoutCompany(IReadOnlyList<string> lines)
     {
         var personal = ExtractPersonalName(lines, string.Empty);
         return string.IsNullOrEmpty(personal)
@@ -402,8 +402,8 @@ internal static class CcbOcrParser
     {
         // Strips quotes and stray punctuation at both ends, then any leading "全称" label left by
         // OCR.
-        var chars = value.Trim().Trim('"', '“', '”', '”', '。', '.', ',', '，', ' ');
-        return Regex.Replace(chars, @"^全\s*称\s*", string.Empty).Trim();
+        var trimmed = value.Trim().Trim('"', '“', '”', '。', '.', ',', '，', ' ');
+        return Regex.Replace(trimmed, @"^全\s*称\s*", string.Empty).Trim();
     }
 
     public static bool LooksLikeCcbOcr(IReadOnlyList<string> lines) =>

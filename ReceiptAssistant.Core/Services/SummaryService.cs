@@ -15,10 +15,10 @@ public static class SummaryService
     public static SummaryDocument Build(SummaryRequest request)
     {
         // Only receipts whose direction is exactly "收款" or "付款" enter the inflow and outflow
-        // totals; any other direction still counts toward total and distinctCp.
+        // totals; any other direction still counts toward total and distinctCounterparties.
         var receipts = request.Items.Select(i => i.Receipt).ToList();
         int total = receipts.Count;
-        int distinctCp = receipts.Select(r => r.Counterparty).Distinct(StringComparer.Ordinal).Count();
+        int distinctCounterparties = receipts.Select(r => r.Counterparty).Distinct(StringComparer.Ordinal).Count();
 
         var credits = receipts.Where(r => r.Direction == "收款").ToList();
         var debits = receipts.Where(r => r.Direction == "付款").ToList();
@@ -43,7 +43,7 @@ public static class SummaryService
         sb.AppendLine($"生成时间：{DateTime.Now:yyyy-MM-dd HH:mm}");
         sb.AppendLine();
         sb.AppendLine("【本批概况】");
-        sb.AppendLine($"- 共处理 {total} 笔回单（涉及 {distinctCp} 个对方户名）");
+        sb.AppendLine($"- 共处理 {total} 笔回单（涉及 {distinctCounterparties} 个对方户名）");
         if (total == 0)
         {
             // 全部失败：回单 0 笔
@@ -119,7 +119,7 @@ public static class SummaryService
 
         // 末尾统一保留一个换行。
         string text = sb.ToString().TrimEnd() + Environment.NewLine;
-        return new SummaryDocument(text, total, distinctCp, anomalies.Count, anomalies);
+        return new SummaryDocument(text, total, distinctCounterparties, anomalies.Count, anomalies);
     }
 
     /// <summary>
