@@ -75,7 +75,7 @@ namespace ReceiptAssistant.Core.Services
                 return FilterValidSegments(BuildSegmentsFromCuts(pageHeight, titleCuts));
             }
 
-            // 1. Prefer filled rectangles. At least two are required.
+            // 2. Prefer filled rectangles. At least two are required.
             var filled = FindFilledCardRectangles(page, pageHeight);
             // A single filled rectangle is not enough here, so a page with one filled shape falls
             // through to the stroked detectors.
@@ -86,14 +86,14 @@ namespace ReceiptAssistant.Core.Services
                 return FilterValidSegments(filled);
             }
 
-            // 2. Stroked rectangles.
+            // 3. Stroked rectangles.
             var stroked = FindStrokedCardRectangles(page, pageHeight);
             if (stroked.Count >= 1)
             {
                 return FilterValidSegments(stroked);
             }
 
-            // 3. Dashed rectangles (BOC metadata tables). Last rectangle attempt
+            // 4. Dashed rectangles (BOC metadata tables). Last rectangle attempt
             //    because the metadata table is nested INSIDE the outer card frame.
             var dashed = FindDashedCardRectangles(page, pageHeight);
             if (dashed.Count >= 1)
@@ -101,7 +101,7 @@ namespace ReceiptAssistant.Core.Services
                 return FilterValidSegments(dashed);
             }
 
-            // 4. No rectangles at all – cut at the dashed horizontal rules that
+            // 5. No rectangles at all – cut at the dashed horizontal rules that
             //    separate receipts on a single page. N rules yield N+1 segments
             //    spanning the whole page.
             var cuts = FindDashedHorizontalCuts(page, pageHeight);
@@ -114,7 +114,7 @@ namespace ReceiptAssistant.Core.Services
                 if (cutSegments.Count > 0) return cutSegments;
             }
 
-            // 5. Whole page as one segment – never return empty.
+            // 6. Whole page as one segment – never return empty.
             return new List<SegmentBounds> { new SegmentBounds(0, pageHeight) };
         }
 
